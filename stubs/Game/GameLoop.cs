@@ -37,13 +37,16 @@ public static class GameLoop
         menu.menuButtons.transform.GetChild(0).GetComponent<Button>().onClick.AddListener(() => menu.HostSettingsScreen.SetActive(true));
         menu.HostSettingsScreen.SetActive(false);
 
+        // Built inactive, as the game's data would be: its fields are set before its texts are first enabled.
         Transform hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas)).transform;
+        hud.gameObject.SetActive(false);
         var manager = New("HUDManager", hud).AddComponent<HUDManager>();
         manager.chatText = NewText<TextMeshProUGUI>("ChatText", hud);
         manager.chatTextField = NewField("ChatField", hud, TMP_InputField.LineType.SingleLine);
 
         _terminal = New("Terminal", hud).AddComponent<Terminal>();
         _terminal.screenText = NewField("TerminalScreen", _terminal.transform, TMP_InputField.LineType.MultiLineNewline);
+        hud.gameObject.SetActive(true);
         EngineLoop.RunFrame();
     }
 
