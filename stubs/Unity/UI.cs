@@ -53,14 +53,11 @@ namespace UnityEngine.UI
         private void OnEnable() { }
     }
 
-    public class InputField : Selectable
-    {
-        public Text textComponent { get; set; }
-    }
+    public class InputField : Selectable { }
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public Color normalColor, highlightedColor, pressedColor, selectedColor;
         public float colorMultiplier;
     }
 

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
         public static Vector2 one => new Vector2(1, 1);
         public static Vector2 operator *(Vector2 v, float f) => new Vector2(v.x * f, v.y * f);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -72,9 +71,7 @@ namespace UnityEngine
     public class Texture2D : Object
     {
         private Color32[] _pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
-        public int width { get; }
-        public int height { get; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { _pixels = new Color32[width * height]; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
@@ -84,8 +81,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
     }
 
     // A font file. Any letter can be drawn from it (see TMP_FontAsset.CreateFontAsset).
