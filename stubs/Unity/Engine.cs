@@ -41,7 +41,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o)
         {
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.scene = SceneManager.Kept;
+            if (go != null) foreach (Transform t in go.transform.root.Below()) t.gameObject.scene = SceneManager.Kept;
         }
 
         internal virtual void DestroyNow() { Destroyed = true; Live.Remove(this); }
