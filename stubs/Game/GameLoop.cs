@@ -151,7 +151,7 @@ public static class GameLoop
     private static void Click(string label, TextWriter output)
     {
         int hash = label.LastIndexOf(" #", StringComparison.Ordinal), nth = 1;
-        if (hash > 0 && int.TryParse(label.Substring(hash + 2), out nth)) label = label.Substring(0, hash).Trim();
+        if (hash > 0 && int.TryParse(label.Substring(hash + 2), out int n)) { nth = n; label = label.Substring(0, hash).Trim(); }
         Button button = Roots().SelectMany(Walk).Select(t => t.GetComponent<Button>())
             .Where(b => b != null && b.isActiveAndEnabled && string.Equals(Shown(b.GetComponentInChildren<TMP_Text>()), label, StringComparison.OrdinalIgnoreCase))
             .Skip(nth - 1).FirstOrDefault();

@@ -243,8 +243,7 @@ namespace UnityEngine
         public static void RunFrame()
         {
             // Behaviours made by a Start get theirs in the same frame.
-            for (var fresh = Running().Where(b => !b.Started).ToList(); fresh.Count > 0; fresh = Running().Where(b => !b.Started).ToList())
-                foreach (MonoBehaviour b in fresh) { b.Started = true; Send(b, "Start"); }
+            for (MonoBehaviour b; (b = Running().FirstOrDefault(r => !r.Started)) != null; Send(b, "Start")) b.Started = true;
             foreach (MonoBehaviour b in Running()) if (b.Started) Send(b, "Update");
             foreach (MonoBehaviour b in Running()) if (b.Started) Send(b, "LateUpdate");
             foreach (Object o in Doomed.ToList()) o.DestroyNow();
