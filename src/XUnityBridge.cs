@@ -16,7 +16,7 @@ internal static class XUnityBridge
     /// <summary>
     /// The source its writes are counted and switched under. It has no lines and no folder of its own.
     /// </summary>
-    internal static readonly Source Source = new() { Name = "XUnity", Kind = "asked last", Lines = new Dictionary() };
+    internal static readonly Source Source = new() { Name = "XUnity", Kind = "asked last" };
 
     // True while a write of its own that was let through is under way, so Apply passes it as it is.
     internal static bool Setting;
@@ -52,12 +52,12 @@ internal static class XUnityBridge
 
     private static bool MayWrite(string owner) => ServesActive && Sources.On(Source, owner);
 
-    // Refused under Original, in a language it doesn't serve, where its source is off for the text's owner, and over
-    // a text that your files translated.
+    // Refused under Original, in a language it doesn't serve, where its source is off for the text's owner, over a
+    // text that your files translated, and over a text left as written (chat, fields being typed in, the window's own).
     private static bool Before(object ui, string text)
     {
         TextHooks.State state = StateOf(ui);
-        if (!MayWrite(state?.Owner) || state?.Translated != null) return false;
+        if (!MayWrite(state?.Owner) || state != null && (TextHooks.Hold(state) || state.Translated != null)) return false;
         Setting = true;
         return true;
     }
@@ -75,10 +75,10 @@ internal static class XUnityBridge
         Untranslated.Remove(state.Owner, state.Original);
     }
 
-    // Asks it to translate, now, a text that none of your files did.
+    // Asks it to translate, now, a text that none of your files did and that isn't left as written.
     internal static void Offer(TMP_Text text)
     {
-        if (!TextHooks.TryState(text, out var state) || !MayWrite(state.Owner)) return;
+        if (!TextHooks.TryState(text, out var state) || TextHooks.Hold(state) || !MayWrite(state.Owner)) return;
         object current = AccessTools.Property(_plugin, "Current")?.GetValue(null);
         if (current != null) AccessTools.Method(_plugin, "Hook_TextChanged")?.Invoke(current, new object[] { text, false });
     }

@@ -140,6 +140,8 @@ public class JobTests
     public void LiveChanges_FilesSettingsAndSceneLoadsApplyAtOnce()
     {
         Host.Use("Polski", ("Game.txt", "Quit=Wyjdź"));
+        // The reload that Use's own file writes may start finishes first, so only the sweep can translate the scene.
+        Host.Do("wait 1");
         Host.Do("scene j8scene Quit");
         Assert.True(Host.Until(() => Host.Shown("j8scene") == "Wyjdź"));
 

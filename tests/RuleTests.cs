@@ -195,11 +195,14 @@ public class RuleTests
     }
 
     [Fact]
-    public void XUnity_RefusedUnderOriginalOtherLanguagesSwitchOffAndYourFiles()
+    public void XUnity_RefusedUnderOriginalOtherLanguagesSwitchOffYourFilesAndHeldTexts()
     {
         Host.Use("Polski", ("Game.txt", "Host=Host"));
         Assert.Equal("Host", Host.NewText("Host").GetParsedText());
         Assert.Equal("Linia automatyczna", Host.NewText("Auto line").GetParsedText());
+        Host.Find<TMP_Text>("ChatText").text = "";
+        Host.Do("chat Auto line");
+        Assert.Equal("Auto line", Host.Shown("ChatText"));
 
         Sources.Set(XUnityBridge.Source, "Tests", false);
         TMP_Text offered = Host.NewText("Auto line");

@@ -98,7 +98,7 @@ namespace BepInEx.Configuration
         public ConfigFile ConfigFile { get; }
         public (string Section, string Key) Definition { get; }
         public ConfigDescription Description { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
         public abstract object DefaultValue { get; }
 
         public event EventHandler SettingChanged;
@@ -147,7 +147,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
 
         private T Kept(T value)
         {
@@ -179,8 +179,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -191,7 +189,7 @@ namespace BepInEx.Configuration
     {
         private readonly T[] _values;
 
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { _values = acceptableValues; }
+        public AcceptableValueList(params T[] acceptableValues) { _values = acceptableValues; }
 
         public virtual T[] AcceptableValues => _values;
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];

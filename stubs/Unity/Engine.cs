@@ -28,7 +28,6 @@ namespace UnityEngine
         // A destroyed object compares equal to null, as in the engine.
         public static bool operator ==(Object a, Object b) => Alive(a) ? Alive(b) && ReferenceEquals(a, b) : !Alive(b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => base.GetHashCode();
 
@@ -61,8 +60,6 @@ namespace UnityEngine
             Components.Add(transform);
             foreach (Type t in components.Where(t => !typeof(Transform).IsAssignableFrom(t))) AddComponent(t);
         }
-
-        public GameObject() : this("New Game Object") { }
 
         public Transform transform { get; private set; }
         public int layer { get; set; }

@@ -10,26 +10,25 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int handle;
-        public string name { get; internal set; }
         public bool IsValid() => handle != 0;
     }
 
     public static class SceneManager
     {
         private static int _scenes;
-        internal static Scene Active = New("SampleScene");
+        internal static Scene Active = New();
         // Where objects that last across scene loads live.
-        internal static readonly Scene Kept = New("DontDestroyOnLoad");
+        internal static readonly Scene Kept = New();
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        private static Scene New(string name) => new Scene { handle = ++_scenes, name = name };
+        private static Scene New() => new Scene { handle = ++_scenes };
 
         // The engine would read the scene from the game's data; here the game's code hands over what it holds. It is
         // loaded beside the scenes already open, and the objects made by `content` belong to it.
         public static void LoadScene(string sceneName, Action content)
         {
-            Scene before = Active, loaded = New(sceneName);
+            Scene before = Active, loaded = New();
             Active = loaded;
             try { content(); }
             finally { Active = before; }

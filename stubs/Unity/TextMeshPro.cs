@@ -95,7 +95,6 @@ namespace TMPro
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
-        private string m_Text = "";
         public TMP_Text textComponent { get; set; }
         public LineType lineType { get; set; }
         public bool isFocused { get; private set; }
@@ -103,8 +102,7 @@ namespace TMPro
         // The field shows what it holds in its text component.
         public string text
         {
-            get => m_Text;
-            set { m_Text = value ?? ""; if (textComponent != null) textComponent.text = m_Text; }
+            set { if (textComponent != null) textComponent.text = value ?? ""; }
         }
 
         public void ActivateInputField() => isFocused = true;
