@@ -68,14 +68,13 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
+    // No renderer to draw it: the pixels aren't kept.
     public class Texture2D : Object
     {
-        private Color32[] _pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { _pixels = new Color32[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        // No GPU to upload the pixels to.
+        public void SetPixels32(Color32[] colors) { }
         public void Apply() { }
     }
 
