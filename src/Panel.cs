@@ -126,14 +126,14 @@ internal sealed class Panel : MonoBehaviour
         //! Drawn above whatever screen is on top, so it is always in reach.
         if (_window.activeSelf && transform.GetSiblingIndex() != transform.parent.childCount - 1) transform.SetAsLastSibling();
 
-        // The label follows the config value each frame, so a language set from elsewhere shows
-        // too. The text is assigned only when it differs, so TextMeshPro doesn't rebuild it every
+        // The label follows the config value each frame, by the name the list shows, so a language
+        // set from elsewhere shows too. The text is assigned only when it differs, so TextMeshPro doesn't rebuild it every
         // frame.
         string buttonText = ShownName().ToUpperInvariant();
         if (_buttonLabel.text != buttonText) _buttonLabel.text = buttonText;
     }
 
-    static string ShownName() => Plugin.Language.Value;
+    static string ShownName() => Languages.Named(Plugin.Language.Value);
 
 
     void BuildButton()

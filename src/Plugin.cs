@@ -116,8 +116,8 @@ internal sealed class Runner : MonoBehaviour
     internal static void ApplyNow(bool reload)
     {
         // Clearing the waiting flags stops Update from repeating this same refresh. A waiting
-        // config change is kept.
-        lock (Gate) { _reload = _refresh = false; }
+        // reload is done here instead, and a waiting config change is kept.
+        lock (Gate) { reload |= _reload; _reload = _refresh = false; }
         try
         {
             if (reload) Languages.Select();

@@ -121,7 +121,7 @@ namespace BaconTranslations
                 Lines[owner] = set = new HashSet<string>(StringComparer.Ordinal);
             // Cap how many lines one mod can collect, so a mod that updates text every frame with
             // a changing value can't flood the report.
-            if (set.Count < 2000) set.Add(line);
+            if (set.Count < 2000) set.Add(line.Trim());
         }
 
         internal static int CountOf(string mod)

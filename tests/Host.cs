@@ -100,10 +100,10 @@ internal static class Host
         EngineLoop.RunFrame();
     }
 
-    // Opens the window with the LANGUAGE button, which is labelled with the chosen language.
+    // Opens the window with the LANGUAGE button, which is labelled with the chosen language's name.
     internal static string Open()
     {
-        Do("click " + Plugin.Language.Value);
+        Do("click " + Languages.Named(Plugin.Language.Value));
         return Do("screen");
     }
 
