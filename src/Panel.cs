@@ -127,8 +127,8 @@ internal sealed class Panel : MonoBehaviour
         if (_window.activeSelf && transform.GetSiblingIndex() != transform.parent.childCount - 1) transform.SetAsLastSibling();
 
         // The label follows the config value each frame, by the name the list shows, so a language
-        // set from elsewhere shows too. The text is assigned only when it differs, so TextMeshPro doesn't rebuild it every
-        // frame.
+        // set from elsewhere shows too. The text is assigned only when it differs, so TextMeshPro
+        // doesn't rebuild it every frame.
         string buttonText = ShownName().ToUpperInvariant();
         if (_buttonLabel.text != buttonText) _buttonLabel.text = buttonText;
     }
