@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace BaconTranslations
 {

@@ -3,13 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text;
-using BepInEx;
-using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using HarmonyLib;
-using UnityEngine.Events;
 using InputSystem = UnityEngine.InputSystem.Keyboard;
 
 

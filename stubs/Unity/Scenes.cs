@@ -1,5 +1,5 @@
 // Stand-in for the game engine's scenes (UnityEngine.SceneManagement), its input system (UnityEngine.InputSystem)
-// and the namespaces UnityEngine.EventSystems and UnityEngine.Rendering that the plug-in names.
+// and the namespace UnityEngine.EventSystems that the stand-in buttons use.
 using System;
 using UnityEngine.Events;
 
@@ -59,9 +59,4 @@ namespace UnityEngine.EventSystems
 {
     // Buttons take the pointer's clicks through this.
     public interface IPointerClickHandler { void OnPointerClick(); }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode { Off, On }
 }
