@@ -156,11 +156,11 @@ namespace BaconTranslations
 
             // This plugin's own text is only looked up among its own lines; other text tries its
             // owner's lines first, then every line.
-            bool gameOwned = string.Equals(owner, "BaconTranslations", StringComparison.OrdinalIgnoreCase);
+            bool ownText = string.Equals(owner, "BaconTranslations", StringComparison.OrdinalIgnoreCase);
             string translation = null, source = null;
             // Pass 0 uses only the owner's own lines in each file (ByMod); pass 1 uses every line.
             // A null owner skips pass 0.
-            int passes = gameOwned ? 1 : 2;
+            int passes = ownText ? 1 : 2;
             for (int pass = 0; pass < passes && translation == null; pass++)
                 foreach (Source file in Languages.Files)
                 {

@@ -7,15 +7,15 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using HarmonyLib;
-using InputSystem = UnityEngine.InputSystem.Keyboard;
+using UnityEngine.InputSystem;
 
 
 namespace BaconTranslations;
 
-// <summary>
-// Adds the LANGUAGE button to the game's menu, and runs the window where the
-// language, the options and the translation sources are picked.
-// </summary>
+/// <summary>
+/// Adds the LANGUAGE button to the game's menu, and runs the window where the
+/// language, the options and the translation sources are picked.
+/// </summary>
 internal sealed class Panel : MonoBehaviour
 {
     /// <summary>
@@ -107,7 +107,7 @@ internal sealed class Panel : MonoBehaviour
     TextMeshProUGUI _path;
     TextMeshProUGUI _sourcesTitle;
 
-    //! The mod whose files the buttons below act on, if any was clicked.
+    // The mod whose files the buttons below act on, if any was clicked.
     string _mod;
 
 
@@ -120,7 +120,7 @@ internal sealed class Panel : MonoBehaviour
         // SetActive is called only on a change, not every frame.
         if (_button.activeSelf != (visible && !_window.activeSelf)) _button.SetActive(visible && !_window.activeSelf);
 
-        //! Drawn above whatever screen is on top, so it is always in reach.
+        // Drawn above whatever screen is on top, so it is always in reach.
         if (_window.activeSelf && transform.GetSiblingIndex() != transform.parent.childCount - 1) transform.SetAsLastSibling();
 
         // The label follows the config value each frame, by the name the list shows, so a language
@@ -137,7 +137,7 @@ internal sealed class Panel : MonoBehaviour
     {
         _button = NewObject("Button", transform);
 
-        //! At the panel's top right.
+        // At the panel's top right.
         RectTransform rect = _button.transform as RectTransform;
         rect.pivot = rect.anchorMax = rect.anchorMin = new Vector2(1, 1);
         rect.anchoredPosition = new Vector2(-10, -8);
@@ -183,8 +183,8 @@ internal sealed class Panel : MonoBehaviour
         button.colors = colors;
     }
 
-    //! The globe, drawn once: a ring with an equator, two parallels, a meridian
-    //! and a longitude line.
+    // The globe, drawn once: a ring with an equator, two parallels, a meridian
+    // and a longitude line.
     static Sprite Globe()
     {
         // Held in a static, so every panel shares one texture, made once.
@@ -208,16 +208,16 @@ internal sealed class Panel : MonoBehaviour
                 float size = Mathf.Sqrt(dx * dx + dy * dy);
                 // The ring at radius 22 sits 1.5 pixels inside the edge, so its outer fade is cut
                 // slightly at the border.
-                float alpha = Line(size - Radius);                                              //! the ball's ring
+                float alpha = Line(size - Radius);                                              // the ball's ring
 
                 if (size < Radius)
                 {
-                    alpha = Mathf.Max(alpha, Line(dy));                                         //! the equator
+                    alpha = Mathf.Max(alpha, Line(dy));                                         // the equator
                     // The parallels lie at 22 × 0.55 = 12.1 pixels above and below the equator.
                     float latitude = Radius * 0.55f;
-                    alpha = Mathf.Max(alpha, Line(Mathf.Abs(dy) - latitude) * 0.9f);            //! a parallel, one either side
-                    alpha = Mathf.Max(alpha, Line(dx));                                         //! the meridian through both poles
-                    //! A narrow vertical ellipse through both poles: a longitude line.
+                    alpha = Mathf.Max(alpha, Line(Mathf.Abs(dy) - latitude) * 0.9f);            // a parallel, one either side
+                    alpha = Mathf.Max(alpha, Line(dx));                                         // the meridian through both poles
+                    // A narrow vertical ellipse through both poles: a longitude line.
                     float lonX = dx * dx / (Radius * Radius * 0.2f), lonY = dy * dy / (Radius * Radius);
                     // The ellipse is 0.98 of one with half-widths R·√0.2 ≈ 9.8 and R. On the
                     // equator it crosses at |dx| ≈ 9.6.
@@ -243,7 +243,7 @@ internal sealed class Panel : MonoBehaviour
         RectTransform stretch = _window.transform as RectTransform;
         Stretch(stretch);
 
-        //! A little past the screen's edges, so the shade covers all of it.
+        // A little past the screen's edges, so the shade covers all of it.
         stretch.offsetMin = new Vector2(-100, -100);
         stretch.offsetMax = new Vector2(100, 100);
         // The shade's Image is a raycast target, so it takes the clicks meant for the menu beneath
@@ -264,9 +264,9 @@ internal sealed class Panel : MonoBehaviour
 
         NewText(frame.transform, "LANGUAGE AND TRANSLATIONS", TitleSize, Orange);
 
-        //! Two columns: the languages, beside the mods that translate.
+        // Two columns: the languages, beside the mods that translate.
         Transform rows = NewRow(frame.transform, 18);
-        (rows.GetComponent<HorizontalLayoutGroup>()).childAlignment = TextAnchor.UpperLeft;
+        rows.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.UpperLeft;
         Transform left = NewColumn(rows, LanguagesWidth, 4);
         // 600 − 200 − 46 = 354. The 46 is the frame's padding of 14 + 14 plus the 18 between the
         // columns.
@@ -276,8 +276,8 @@ internal sealed class Panel : MonoBehaviour
         _languages = NewObject("Languages", left).transform;
         NewVertical(_languages.gameObject, 3);
 
-        //! The switches below your languages: how translated lines are fitted
-        //! and what happens to lines with no translation.
+        // The switches below your languages: how translated lines are fitted
+        // and what happens to lines with no translation.
         NewText(left, "OPTIONS", HeadingSize, Orange).margin = new Vector4(0, 6, 0, 0);
         // The switch labels start empty; Refresh writes ON or OFF into them.
         _shrink = NewButton(left, "", 0, () => { Plugin.Shrink.Value = !Plugin.Shrink.Value; Runner.ApplyNow(false); });
@@ -338,7 +338,7 @@ internal sealed class Panel : MonoBehaviour
                     ? File.ReadAllLines(file, Encoding.UTF8).ToList()
                     : new List<string> { $"// {mod.Key} in {Languages.ActiveName}. Write the translation after each =; lines left empty are skipped." };
 
-                //! The texts already asked for, however they were asked for.
+                // The texts already asked for, however they were asked for.
                 HashSet<string> asked = new(content.Select(l => {
                     int i = l.IndexOf('=');
                     return i > 0 ? l[..(i + 1)] : l;
@@ -379,9 +379,9 @@ internal sealed class Panel : MonoBehaviour
         _saved.text = $"Exported {lines} untranslated lines into {files} files; folder path copied.";
     }
 
-    // <summary>
-    // The file that <paramref name="mod"/> translates into, without the characters a file name can't hold.
-    // </summary>
+    /// <summary>
+    /// The file that <paramref name="mod"/> translates into, without the characters a file name can't hold.
+    /// </summary>
     static string FileFor(string folder, string mod)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
@@ -401,8 +401,8 @@ internal sealed class Panel : MonoBehaviour
         }
 
 
-        //! With no mod chosen: the language's folder, to paste into Explorer's
-        //! address bar.
+        // With no mod chosen: the language's folder, to paste into Explorer's
+        // address bar.
         if (_mod == null)
         {
             GUIUtility.systemCopyBuffer = folder;
@@ -417,7 +417,7 @@ internal sealed class Panel : MonoBehaviour
                 ? File.ReadAllLines(file, Encoding.UTF8).ToList()
                 : new List<string> { $"// {_mod} in {Languages.ActiveName}. Write the translation after each =; lines left empty are skipped." };
 
-            //! The texts already asked for, however they were asked for.
+            // The texts already asked for, however they were asked for.
             HashSet<string> asked = new(content.Select(l => {
                 int i = l.IndexOf('=');
                 return i > 0 ? l[..(i + 1)] : l;
@@ -476,14 +476,14 @@ internal sealed class Panel : MonoBehaviour
     {
         // With no keyboard present, the null-conditional gives null, and "== true" treats that as
         // not pressed.
-        if (_window.activeSelf && InputSystem.current?.escapeKey.wasPressedThisFrame == true) Close();
+        if (_window.activeSelf && Keyboard.current?.escapeKey.wasPressedThisFrame == true) Close();
     }
 
 
-    // <summary>
-    // The window is sized by its own words, and scaled down to stay whole on
-    // the screen.
-    // </summary>
+    /// <summary>
+    /// The window is sized by its own words, and scaled down to stay whole on
+    /// the screen.
+    /// </summary>
     void FitOnScreen()
     {
         RectTransform screen = transform.parent as RectTransform;
@@ -517,7 +517,7 @@ internal sealed class Panel : MonoBehaviour
 
         string folder = Folder();
 
-        //! That path is a file layout, not the game's words: it is kept as it is.
+        // That path is a file layout, not the game's words: it is kept as it is.
         TextHooks.Exclude(_path, folder ?? "BepInEx/config/BaconTranslations/<language>/");
 
         Clear(_mods);
@@ -531,8 +531,8 @@ internal sealed class Panel : MonoBehaviour
             return;
         }
 
-        //! Every source of this language in order, as one list: the switches
-        //! decide, and the list shows what each of them translates.
+        // Every source of this language in order, as one list: the switches
+        // decide, and the list shows what each of them translates.
         List<Source> sources = Languages.Files.ToList();
         // The XUnity source, when it serves this language, comes last, after the language's own
         // files.
@@ -546,16 +546,16 @@ internal sealed class Panel : MonoBehaviour
             List<KeyValuePair<string, int>> rows = Sources.ModsOf(from);
 
             Transform head = NewRow(_mods, 4);
-            //! "Your files" is a word of ours, so it is translated as ours.
+            // "Your files" is a word of ours, so it is translated as ours.
             string name = string.Equals(from.Name, "Your files", StringComparison.OrdinalIgnoreCase)
                 ? Engine.Translate("YOUR FILES", "BaconTranslations", true) ?? "YOUR FILES"
                 : from.Name.ToUpperInvariant();
 
             string kind = Engine.Translate(from.Kind, "BaconTranslations", true) ?? from.Kind;
-            TextMeshProUGUI name_ = NewText(head, "", TextSize, Orange);
-            TextHooks.Exclude(name_, $"{name}   <size=80%>{kind}</size>");
-            name_.margin = new Vector4(0, 4, 0, 0);
-            name_.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;
+            TextMeshProUGUI heading = NewText(head, "", TextSize, Orange);
+            TextHooks.Exclude(heading, $"{name}   <size=80%>{kind}</size>");
+            heading.margin = new Vector4(0, 4, 0, 0);
+            heading.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;
 
             if (rows.Count > 0)
             {
@@ -568,39 +568,39 @@ internal sealed class Panel : MonoBehaviour
 
             foreach (KeyValuePair<string, int> row in rows)
             {
-                string name_m = row.Key;
-                seenMods.Add(name_m);
+                string modName = row.Key;
+                seenMods.Add(modName);
                 Transform line = NewRow(_mods, 6);
-                bool on = Sources.On(from, name_m);
+                bool on = Sources.On(from, modName);
                 // The click reads Sources.On again rather than the captured value, so it flips the
                 // current state even if it changed since drawing.
-                Paint(NewButton(line, on ? "ON" : "OFF", 40, () => { Sources.Set(from, name_m, !Sources.On(from, name_m)); Runner.ApplyNow(false); }), on);
+                Paint(NewButton(line, on ? "ON" : "OFF", 40, () => { Sources.Set(from, modName, !Sources.On(from, modName)); Runner.ApplyNow(false); }), on);
 
                 // Clicking the chosen mod again clears the choice. Names are compared ignoring
                 // case.
-                Button pick = NewButton(line, "", 0, () => { _mod = string.Equals(_mod, name_m, StringComparison.OrdinalIgnoreCase) ? null : name_m; Refresh(); });
+                Button pick = NewButton(line, "", 0, () => { _mod = string.Equals(_mod, modName, StringComparison.OrdinalIgnoreCase) ? null : modName; Refresh(); });
                 pick.GetComponent<LayoutElement>().flexibleWidth = 1;
 
                 TextMeshProUGUI mod = pick.GetComponentInChildren<TextMeshProUGUI>();
                 mod.alignment = TextAlignmentOptions.MidlineLeft;
                 mod.rectTransform.offsetMin = new Vector2(4, 0);
-                bool chosen = string.Equals(_mod, name_m, StringComparison.OrdinalIgnoreCase);
+                bool chosen = string.Equals(_mod, modName, StringComparison.OrdinalIgnoreCase);
                 Paint(pick, chosen);
                 if (!chosen) mod.color = on ? Orange : Dim;
 
-                //! How many lines each mod has here, and how many it still misses.
-                int lacking = on ? Untranslated.CountOf(name_m) : 0;
+                // How many lines each mod has here, and how many it still misses.
+                int lacking = on ? Untranslated.CountOf(modName) : 0;
                 string linesWord = Engine.Translate("lines", "BaconTranslations", true) ?? "lines", missingWord = Engine.Translate("missing", "BaconTranslations", true) ?? "missing";
                 // For example, 120 lines with 5 missing reads "   120 lines · 5 missing". With
                 // neither, nothing is added.
                 string suffix = row.Value > 0 && lacking > 0 ? $"   {row.Value} {linesWord} · {lacking} {missingWord}"
                     : row.Value > 0 ? $"   {row.Value} {linesWord}"
                     : lacking > 0 ? $"   {lacking} {missingWord}" : "";
-                TextHooks.Exclude(mod, $"{name_m}{suffix}");
+                TextHooks.Exclude(mod, $"{modName}{suffix}");
             }
         }
 
-        //! Mods with untranslated lines, saved per mod.
+        // Mods with untranslated lines, saved per mod.
         List<KeyValuePair<string, int>> partial = Untranslated.All();
         if (partial.Count > 0)
         {
@@ -647,9 +647,9 @@ internal sealed class Panel : MonoBehaviour
         else TextHooks.Exclude(line, label.ToUpperInvariant());
     }
 
-    // <summary>
-    // A tall scrolling list, for dozens of mods.
-    // </summary>
+    /// <summary>
+    /// A tall scrolling list, for dozens of mods.
+    /// </summary>
     Transform NewScrollList(Transform parent, float height)
     {
         GameObject viewport = NewObject("Mods", parent);
@@ -725,9 +725,9 @@ internal sealed class Panel : MonoBehaviour
         return group;
     }
 
-    // <summary>
-    // One of the window's two columns, holding its width.
-    // </summary>
+    /// <summary>
+    /// One of the window's two columns, holding its width.
+    /// </summary>
     static Transform NewColumn(Transform parent, float width, float spacing)
     {
         GameObject target = NewObject("Column", parent);
@@ -759,7 +759,7 @@ internal sealed class Panel : MonoBehaviour
         label.raycastTarget = false;
         label.enableWordWrapping = false;
 
-        //! Owned by this mod: its words are translated as the mod's own.
+        // Owned by this mod: its words are translated as the mod's own.
         TextHooks.SetOwner(label, "BaconTranslations", text);
         return label;
     }

@@ -88,8 +88,7 @@ internal static class Sources
             // A source that isn't translating anything in the active language yet still
             // has an entry on this page, so every one has to be given its value - not
             // just the ones with lines counted so far.
-            var mods = ModsOf(source);
-            foreach (var pair in mods) Bind(Languages.ActiveName, source.Name, pair.Key).Value = on;
+            foreach (var pair in ModsOf(source)) Bind(Languages.ActiveName, source.Name, pair.Key).Value = on;
         }
         finally { _config.SaveOnConfigSet = save; _batching = false; }
         _dirty = false;

@@ -798,7 +798,7 @@ namespace BaconTranslations
                 }
                 // Without a record, the shown text may be one of our translations, so its English
                 // is recovered.
-                var original = (state != null ? state.Original : null) ?? RecoverOriginal(uiText.text);
+                var original = state?.Original ?? RecoverOriginal(uiText.text);
                 if (state == null && !Engine.HasLetter(original))
                 {
                     continue;
@@ -808,7 +808,7 @@ namespace BaconTranslations
                 n++;
                 // The write above created or kept a state. A null translation means the engine had
                 // none for this text.
-                if (TryState(uiText, out state) && state?.Translated == null && Engine.Active)
+                if (TryState(uiText, out state) && state.Translated == null && Engine.Active)
                 {
                     XUnityBridge.Offer(uiText);  // still untranslated: offer it to XUnity
                 }
@@ -823,7 +823,7 @@ namespace BaconTranslations
                 {
                     continue;
                 }
-                var original = (state != null ? state.Original : null) ?? RecoverOriginal(legacy.text);
+                var original = state?.Original ?? RecoverOriginal(legacy.text);
                 if (state == null && !Engine.HasLetter(original))
                 {
                     continue;
