@@ -23,7 +23,7 @@ namespace BaconTranslations
         /// </summary>
         private const string Miss = "\0";
 
-        internal static bool Active { get { return Languages.ActiveName != "Original"; } }
+        internal static bool Active { get { return Languages.ActiveName != Plugin.Original; } }
 
         /// <summary>
         /// Both are cleared together. A miss left in the cache would never reach Piece again, so

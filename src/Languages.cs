@@ -116,7 +116,7 @@ namespace BaconTranslations
         }
 
         internal static List<Source> Files = new List<Source>();
-        internal static string       ActiveName = "Original";
+        internal static string       ActiveName = Plugin.Original;
         internal static System.Globalization.CultureInfo Culture = System.Globalization.CultureInfo.InvariantCulture;
 
         // Every .txt file in the folder and below it, outside any "_missing" folder, by name.
@@ -135,11 +135,11 @@ namespace BaconTranslations
         {
             string wanted   = Plugin.Language.Value;
             Files      = new List<Source>();
-            ActiveName = "Original";
+            ActiveName = Plugin.Original;
             Culture    = System.Globalization.CultureInfo.InvariantCulture;
             // Everything is reset first, so "Original" or an empty setting leaves no lines loaded.
             Engine.Clear();
-            if (string.IsNullOrEmpty(wanted) || wanted == "Original") { Missing.Use(null); return; }
+            if (string.IsNullOrEmpty(wanted) || wanted == Plugin.Original) { Missing.Use(null); return; }
 
             ActiveName = wanted;
             // A name that is no known language uses invariant casing.

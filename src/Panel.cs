@@ -452,7 +452,7 @@ internal sealed class Panel : MonoBehaviour
     {
         // "Original" is the untranslated choice and has no folder. The comparison is exact, case
         // included.
-        if (Languages.ActiveName == "Original") return null;
+        if (Languages.ActiveName == Plugin.Original) return null;
         string folder = Path.Combine(Languages.OwnRoot, Languages.ActiveName);
         // Does nothing if the folder exists. Even Refresh creates the active language's folder
         // through this.
@@ -508,7 +508,7 @@ internal sealed class Panel : MonoBehaviour
     {
         // Both lists are rebuilt from scratch on every refresh.
         Clear(_languages);
-        AddLanguage("Original", "Original");
+        AddLanguage(Plugin.Original, "Original");
         foreach (string name in Languages.All()) AddLanguage(name, Languages.Named(name));
 
         SetLabel(_shrink, "SHRINK LONG LINES: " + (Plugin.Shrink.Value ? "ON" : "OFF"));
@@ -521,7 +521,7 @@ internal sealed class Panel : MonoBehaviour
         TextHooks.Exclude(_path, folder ?? "BepInEx/config/BaconTranslations/<language>/");
 
         Clear(_mods);
-        bool original = Languages.ActiveName == "Original";
+        bool original = Languages.ActiveName == Plugin.Original;
 
         _sourcesTitle.text = original ? "SOURCES" : $"SOURCES FOR {Languages.Named(Languages.ActiveName).ToUpperInvariant()}";
 
@@ -547,7 +547,7 @@ internal sealed class Panel : MonoBehaviour
 
             Transform head = NewRow(_mods, 4);
             // "Your files" is a word of ours, so it is translated as ours.
-            string name = string.Equals(from.Name, "Your files", StringComparison.OrdinalIgnoreCase)
+            string name = string.Equals(from.Name, Languages.YourFiles, StringComparison.OrdinalIgnoreCase)
                 ? Engine.Translate("YOUR FILES", "BaconTranslations", true) ?? "YOUR FILES"
                 : from.Name.ToUpperInvariant();
 
@@ -643,7 +643,7 @@ internal sealed class Panel : MonoBehaviour
         TextMeshProUGUI line = button.GetComponentInChildren<TextMeshProUGUI>();
         // "Original" is set as plain text so it is translated like this mod's words. Other
         // language names are shown as written.
-        if (value == "Original") line.text = label.ToUpperInvariant();
+        if (value == Plugin.Original) line.text = label.ToUpperInvariant();
         else TextHooks.Exclude(line, label.ToUpperInvariant());
     }
 
