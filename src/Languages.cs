@@ -125,7 +125,7 @@ namespace BaconTranslations
             // Files are read in path order, so later-sorting ones, such as names starting with
             // "z-", replace earlier lines with the same key.
             return Directory.GetFiles(folder, "*.txt", SearchOption.AllDirectories)
-                            .Where(f => f.IndexOf(Path.DirectorySeparatorChar + "_missing" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) < 0)
+                            .Where(f => f.IndexOf(Path.DirectorySeparatorChar + Missing.Folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) < 0)
                             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase);
         }
 

@@ -161,7 +161,7 @@ internal sealed class Runner : MonoBehaviour
         {
             // Missing.Flush writes into _missing every five seconds, so without this check each
             // flush would start a reload.
-            if (e.FullPath.IndexOf(System.IO.Path.DirectorySeparatorChar + "_missing" + System.IO.Path.DirectorySeparatorChar,
+            if (e.FullPath.IndexOf(System.IO.Path.DirectorySeparatorChar + Missing.Folder + System.IO.Path.DirectorySeparatorChar,
                 StringComparison.OrdinalIgnoreCase) >= 0) return;
             changed();
         }
