@@ -6,7 +6,6 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Tests;
