@@ -39,8 +39,8 @@ public class JobTests
     public void Translating_EveryWayTheGameWritesReadsBackEnglish()
     {
         Host.Use("Polski", ("Game.txt", "Host=Hostuj\nQuit=Wyjdź\nScore {1}=Wynik {1}"));
-        Host.Do("write j3 Host");
-        TMP_Text text = Host.Find<TMP_Text>("j3");
+        Host.Do("write Written Host");
+        TMP_Text text = Host.Find<TMP_Text>("Written");
         Assert.Equal("Hostuj", text.GetParsedText());
         Assert.Equal("Host", text.text);
 
@@ -49,16 +49,16 @@ public class JobTests
         text.SetText(new StringBuilder("Score 7"));
         Assert.Equal("Wynik 7", text.GetParsedText());
 
-        Host.Do("legacy j3legacy Quit");
-        Assert.Contains("reads \"Quit\", shows \"Wyjdź\"", Host.Do("read j3legacy"));
+        Host.Do("legacy LegacyText Quit");
+        Assert.Contains("reads \"Quit\", shows \"Wyjdź\"", Host.Do("read LegacyText"));
     }
 
     [Fact]
     public void Shrink_LongerTranslationAutoSizesAndTheSwitchRestores()
     {
         Host.Use("Polski", ("Game.txt", "Quit=Wyjdź z gry teraz"));
-        Host.Do("write j4 Quit");
-        TMP_Text text = Host.Find<TMP_Text>("j4");
+        Host.Do("write LongLine Quit");
+        TMP_Text text = Host.Find<TMP_Text>("LongLine");
         Assert.True(text.enableAutoSizing);
         Assert.Equal(36 * 0.55f, text.fontSizeMin);
 
@@ -79,11 +79,11 @@ public class JobTests
         string file = Path.Combine(Languages.OwnRoot, "Polski", "_missing", "Game.txt");
         Host.Open();
         Host.Do("click collect missing lines: off");
-        Host.Do("write j5 Nothing translates this");
+        Host.Do("write MissingLine Nothing translates this");
         Host.Do("wait 5.1");
         Assert.Contains("Nothing translates this=\n", File.ReadAllText(file));
 
-        Host.Do("write j5 Nor this line");
+        Host.Do("write MissingLine Nor this line");
         Host.Do("click collect missing lines: on");
         Host.Do("click done");
         Assert.False(Plugin.CollectMissing.Value);
@@ -106,8 +106,8 @@ public class JobTests
     public void Window_PicksLanguagesAndOptionsAndWritesFiles()
     {
         Host.Use("Polski", ("Game.txt", "Quit=Wyjdź"));
-        Host.Do("write j7 Quit");
-        Host.Do("write j7b Seen but untranslated");
+        Host.Do("write WindowLine Quit");
+        Host.Do("write UntranslatedLine Seen but untranslated");
         string screen = Host.Open();
         Assert.Contains("[ORIGINAL]", screen);
         Assert.Contains("[POLSKI (POLISH)]", screen);
@@ -115,9 +115,9 @@ public class JobTests
         Assert.Contains("YOUR FILES   asked first", screen);
 
         Host.Do("click original");
-        Assert.Equal("Quit", Host.Shown("j7"));
+        Assert.Equal("Quit", Host.Shown("WindowLine"));
         Host.Do("click polski (polish)");
-        Assert.Equal("Wyjdź", Host.Shown("j7"));
+        Assert.Equal("Wyjdź", Host.Shown("WindowLine"));
 
         string folder = Path.Combine(Languages.OwnRoot, "Polski");
         Host.Do("click export all");
@@ -141,18 +141,18 @@ public class JobTests
         Host.Use("Polski", ("Game.txt", "Quit=Wyjdź"));
         // The reload that Use's own file writes may start finishes first, so only the sweep can translate the scene.
         Host.Do("wait 1");
-        Host.Do("scene j8scene Quit");
-        Assert.True(Host.Until(() => Host.Shown("j8scene") == "Wyjdź"));
+        Host.Do("scene SceneText Quit");
+        Assert.True(Host.Until(() => Host.Shown("SceneText") == "Wyjdź"));
 
-        Host.Do("write j8 Live line");
+        Host.Do("write LiveLine Live line");
         File.WriteAllText(Path.Combine(Languages.OwnRoot, "Polski", "Game.txt"), "Quit=Wyjdź\nLive line=Żywa linia\n");
-        Assert.True(Host.Until(() => Host.Shown("j8") == "Żywa linia"));
+        Assert.True(Host.Until(() => Host.Shown("LiveLine") == "Żywa linia"));
 
         // Our own saves are passed over for two seconds.
         Host.Do("wait 2");
         string settings = Path.Combine(Host.Config, "bacontranslations.cfg");
         File.WriteAllText(settings, File.ReadAllText(settings).Replace("Language = Polski", "Language = Original"));
-        Assert.True(Host.Until(() => Host.Shown("j8") == "Live line"));
+        Assert.True(Host.Until(() => Host.Shown("LiveLine") == "Live line"));
         Assert.Equal("Original", Plugin.Language.Value);
     }
 
@@ -169,9 +169,9 @@ public class JobTests
     {
         Host.Use("Polski", ("Game.txt", "Host=Hostuj"), ("Tests.txt", "Host=Gospodarz"));
         TMP_Text mine = Host.NewText("Host");
-        Host.Do("write j10 Host");
+        Host.Do("write GameLine Host");
         Assert.Equal("Gospodarz", mine.GetParsedText());
-        Assert.Equal("Hostuj", Host.Shown("j10"));
+        Assert.Equal("Hostuj", Host.Shown("GameLine"));
     }
 
     [Fact]
@@ -179,19 +179,19 @@ public class JobTests
     {
         Host.Use("Polski", ("Game.txt", "Host=Hostuj"));
         Assert.Equal("Polski", XUnityBridge.LanguageFolder());
-        Host.Do("write j11 Auto line");
-        Host.Do("write j11b Host");
-        Assert.Equal("Linia automatyczna", Host.Shown("j11"));
-        Assert.Equal("Hostuj", Host.Shown("j11b"));
+        Host.Do("write AutoLine Auto line");
+        Host.Do("write OwnLine Host");
+        Assert.Equal("Linia automatyczna", Host.Shown("AutoLine"));
+        Assert.Equal("Hostuj", Host.Shown("OwnLine"));
 
         Assert.Contains("XUNITY   asked last", Host.Open());
         Host.Press(Host.Switch("XUNITY", "Game"));
-        Assert.Equal("Auto line", Host.Shown("j11"));
+        Assert.Equal("Auto line", Host.Shown("AutoLine"));
         Host.Press(Host.Switch("XUNITY", "Game"));
-        Assert.Equal("Linia automatyczna", Host.Shown("j11"));
+        Assert.Equal("Linia automatyczna", Host.Shown("AutoLine"));
 
         Host.Do("click original");
         Host.Do("click done");
-        Assert.Equal(("Auto line", "Host"), (Host.Shown("j11"), Host.Shown("j11b")));
+        Assert.Equal(("Auto line", "Host"), (Host.Shown("AutoLine"), Host.Shown("OwnLine")));
     }
 }
